@@ -545,6 +545,7 @@ namespace Dravirix.H3UD
                 _btnPitchUp = NewButton(_pageMain, "Pitch +", delegate { Nudge(_pitch, 2f, -90f, 90f); });
                 _btnCurveDown = NewButton(_pageMain, "Curve -", delegate { NudgeCurve(-0.1f); });
                 _btnCurveUp = NewButton(_pageMain, "Curve +", delegate { NudgeCurve(0.1f); });
+                NewButton(_pageMain, "Font", delegate { ToggleFont(); });
 
                 _pagePanels = WristMenuAPI.CreateSection("H3UD Panels");
                 for (int i = 0; i < 7; i++)
@@ -753,9 +754,9 @@ namespace Dravirix.H3UD
         {
             if (_rig != null) _rig.SetEditing(false);
             float[] x = { 0f, 0f, -0.37f, 0.36f, -0.37f, 0f, 0f };
-            float[] y = { 0.26f, 0.22f, -0.26f, -0.285f, -0.30f, -0.15f, 0.02f };
+            float[] y = { 0.26f, 0.20f, -0.26f, -0.285f, -0.30f, -0.15f, 0.02f };
             int[] w = { 480, 210, 132, 172, 132, 138, 240 };
-            int[] h = { 40, 14, 24, 46, 26, 16, 160 };
+            int[] h = { 40, 28, 24, 46, 26, 16, 160 };
             for (int i = 0; i < 7; i++)
             {
                 _partX[i].Value = x[i];

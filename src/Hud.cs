@@ -74,6 +74,20 @@ namespace Dravirix.H3UD
             if (!Vanilla) Canvas.TriangleDown(cx, y + PadY, size, c);
         }
 
+        /// <summary>
+        /// A radius-2 diamond (rows of 1, 3, 5, 3, 1 dots) centred on x, its top
+        /// row at y.
+        /// </summary>
+        public void Diamond(int x, int y, Color32 c)
+        {
+            if (Vanilla) return;
+            for (int row = 0; row < 5; row++)
+            {
+                int half = 2 - Mathf.Abs(row - 2);
+                Canvas.HLine(x - half, y + row + PadY, half * 2 + 1, c);
+            }
+        }
+
         /// <summary>Horizontal bar: a track with a filled portion.</summary>
         public void Bar(int x, int y, int w, int h, float value, float max, Color32 fg, Color32 track)
         {
@@ -121,6 +135,9 @@ namespace Dravirix.H3UD
         public static float Now;
 
         public abstract string Title { get; }
+
+        /// <summary>An overlay panel has no plate: its canvas clears to transparent.</summary>
+        protected virtual bool Overlay { get { return false; } }
 
         public abstract void BuildPart();
         protected abstract void Compose(HudFrame f, HudSnapshot s);
@@ -467,6 +484,12 @@ namespace Dravirix.H3UD
             return null;
         }
 
+        /// <summary>The always-on-top shader for the hit markers; null when there is none.</summary>
+        public static Shader OverlayShaderForMarkers()
+        {
+            return OverlayShader();
+        }
+
         private static void Warn(string message)
         {
             if (H3udPlugin.Log != null) H3udPlugin.Log.LogWarning(message);
@@ -536,7 +559,7 @@ namespace Dravirix.H3UD
             if (Canvas == null) return;
             _frame.Vanilla = _vanillaMode;
             _frame.Lines.Clear();
-            Canvas.Clear(PlateColor());
+            Canvas.Clear(Overlay ? new Color32(0, 0, 0, 0) : PlateColor());
             Compose(_frame, s);
             if (Editing) DrawEditOverlay();
             if (_vanillaMode)

@@ -59,6 +59,7 @@ namespace Dravirix.H3UD
             m.Bearing = bearing;
             m.Distance = distance;
             m.IsHold = isHold;
+            m.Kind = isHold ? HudMarkerKind.Hold : HudMarkerKind.Supply;
             return m;
         }
 
@@ -465,12 +466,24 @@ namespace Dravirix.H3UD
             s.WeaponName = percent > 0 ? "SBLP" : "FLAMETHROWER";
             s.RoundName = "12 GAUGE";
             s.IsFuel = true;
+            s.FuelHasPercent = true;
             s.FuelPercent = percent;
             s.HasMag = true;
             s.MagRounds = 0;
             s.MagCapacity = 100;
             s.ReserveRounds = 0;
             s.ReserveFuelPercent = 0;
+            return s;
+        }
+        /// <summary>
+        /// A fuel weapon on a build with a full-tank value (percent > 0) or, without
+        /// one, with only the raw amount left known.
+        /// </summary>
+        public static HudSnapshot SampleFuelRaw(int percent, float raw)
+        {
+            var s = SampleFuel(percent);
+            s.FuelHasPercent = percent > 0;
+            s.FuelAmount = Mathf.RoundToInt(raw);
             return s;
         }
         public static HudSnapshot SampleHeldItem(string itemName, string kind, string feature,
@@ -623,7 +636,7 @@ namespace Dravirix.H3UD
             switch (part)
             {
                 case "Compass": w = 240; h = 40; return true;
-                case "Status":  w = 210; h = 14; return true;
+                case "Status":  w = 210; h = 28; return true;
                 case "Score":   w = 132; h = 24; return true;
                 case "Ammo":    w = 172; h = 46; return true;
                 case "Health":  w = 112; h = 26; return true;

@@ -118,6 +118,15 @@ namespace Dravirix.H3UD {
         }
 
         /// <summary>
+        /// How many 6-dot characters fit on a panel line inside the 4-dot insets, less
+        /// the reserved dots: 172 wide with nothing reserved gives 27.
+        /// </summary>
+        public static int FitChars(int widthDots, int reservedDots) {
+            int room = widthDots - 8 - reservedDots;
+            return room > 0 ? room / 6 : 0;
+        }
+
+        /// <summary>
         /// How many of 'width' block cells should be filled for value/max, clamped to
         /// [0, width]. Used for the health bar and the magazine-level gauge.
         /// </summary>

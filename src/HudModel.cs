@@ -76,6 +76,8 @@ namespace Dravirix.H3UD
         public int MagCapacity;
         public bool IsFuel;
         public int FuelPercent;
+        public bool FuelHasPercent;    // this build's magazines carry a full-tank value
+        public int FuelAmount;         // raw fuel left, when there is no full-tank value
         public int ChamberLive;
         public int ChamberCount;
         public int ClipRounds;
@@ -84,10 +86,12 @@ namespace Dravirix.H3UD
         public int ReserveRounds;
         public int ReserveMags;
         public int ReserveFuelPercent;
+        public float ReserveFuelRaw;
         public int WeaponChambers;
         public bool HeldAmmoOk;        // a spare round or magazine/clip/speedloader in the other hand
         public bool AmmoWins;
         public string HeldAmmoName;
+        public string HeldAmmoTitle;   // the held container's own name, when it has one
         public string HeldAmmoRound;
         public int HeldAmmoRounds;
         public int HeldAmmoCapacity;
@@ -126,6 +130,13 @@ namespace Dravirix.H3UD
         public float HoldDistance;
         public float HoldBearing;
         public bool HoldOk;
+        public bool HoldActive;
+
+        // Encryption nodes of the current hold.
+        public bool EncOk;
+        public string EncType;
+        public int EncLeft;
+        public int EncTotal;
 
         // Compass markers.
         public HudMarker[] Markers;
@@ -139,6 +150,15 @@ namespace Dravirix.H3UD
         public float Distance;
         public float Height;
         public bool IsHold;
+        public byte Kind;    // a HudMarkerKind value
+    }
+
+    // Marker kinds, compared with HudMarker.Kind.
+    internal static class HudMarkerKind
+    {
+        public const byte Hold = 0;
+        public const byte Supply = 1;
+        public const byte Brief = 2;    // an encryption node
     }
 
     // The fixed part set, the index order of every per-part array in HudSettings.
@@ -150,6 +170,7 @@ namespace Dravirix.H3UD
         Ammo = 3,
         Health = 4,
         Reload = 5,
-        Count = 6
+        Grenades = 6,
+        Count = 7
     }
 }
