@@ -498,8 +498,10 @@ namespace Dravirix.H3UD
                     }
                     else
                     {
-                        // edges resize the panel: count font dots from the grab point
-                        Vector2 dots = p.DotFromLocal(p.transform.InverseTransformPoint(hit)) - _dragStartDot;
+                        // edges resize the panel: count font dots from the grab point, on the grid
+                        // of the grab (a resize since then moved the grid by half the change)
+                        Vector2 dots = p.DotFromLocal(p.transform.InverseTransformPoint(hit)) - _dragStartDot
+                            - new Vector2((p.WidthDots - _dragStartW) * 0.5f, (p.HeightDots - _dragStartH) * 0.5f);
                         float gain = Mathf.Clamp(S.AdjustGain, 0.05f, 2f);
                         if (_dragAxis == 1)
                         {

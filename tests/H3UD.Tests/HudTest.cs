@@ -3,6 +3,7 @@
 // keeps for the life of the process (the rig, the hit-marker pool, the scan budget) survives, as
 // in the game, so the tests run one at a time.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using BepInEx;
@@ -124,6 +125,16 @@ namespace H3UD.Tests
             return mag;
         }
 
+        // A fuel cell holding fuel of a 200 tank, mounted on gun (or loose when null).
+        protected static FVRFireArmMagazine Cell(float fuel, FVRFireArm gun)
+        {
+            FVRFireArmMagazine cell = Magazine(0, 0, gun);
+            cell.MagazineType = FireArmMagazineType.FuelCell;
+            cell.FuelAmountLeft = fuel;
+            cell.m_startingFuel = 200f;
+            return cell;
+        }
+
         // A quickbelt slot on the body holding the object.
         protected FVRQuickBeltSlot Slot(FVRPhysicalObject obj)
         {
@@ -171,7 +182,16 @@ namespace H3UD.Tests
             Frames(40, 0.1f);
         }
 
-        // ---- what the panels show ----
+        // ---- what the HUD shows ----
+
+        // The hit marks on show: the active renderers under the marker root.
+        protected static List<MeshRenderer> Marks()
+        {
+            List<MeshRenderer> marks = new List<MeshRenderer>();
+            foreach (MeshRenderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
+                if (r.transform.parent != null && r.transform.parent.name == "H3UD_Hitmarks") marks.Add(r);
+            return marks;
+        }
 
         internal static HudPart Part(PartId id)
         {
