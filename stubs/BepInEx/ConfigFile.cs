@@ -219,12 +219,10 @@ namespace BepInEx.Configuration
         private T _value;
 
         public event EventHandler SettingChanged;
-        public T DefaultValue { get; private set; }
 
         internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(definition, typeof(T), defaultValue, description)
         {
-            DefaultValue = defaultValue;
             _value = defaultValue;
         }
 
@@ -252,13 +250,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; private set; }
-
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
         public abstract object Clamp(object value);
 
         // The comment line written above the entry in the file.
@@ -270,7 +261,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; private set; }
         public T MaxValue { get; private set; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             MinValue = minValue;
             MaxValue = maxValue;

@@ -13,9 +13,7 @@ namespace H3UD.Tests
 
         private static T Grenade<T>(float x, float z) where T : Component
         {
-            T g = new GameObject(typeof(T).Name).AddComponent<T>();
-            g.transform.position = new Vector3(x, 1.7f, z);
-            return g;
+            return At<T>(typeof(T).Name, new Vector3(x, 1.7f, z));
         }
 
         [Fact]

@@ -23,13 +23,6 @@ namespace H3UD.Tests
             return Mathf.RoundToInt(c.r * 255) + "," + Mathf.RoundToInt(c.g * 255) + "," + Mathf.RoundToInt(c.b * 255);
         }
 
-        private static T At<T>(string name, Vector3 p) where T : Component
-        {
-            T c = new GameObject(name).AddComponent<T>();
-            c.transform.position = p;
-            return c;
-        }
-
         [Fact]
         public void SosigLinkDamageMakesFacingMarksThatExpire()
         {

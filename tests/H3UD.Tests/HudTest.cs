@@ -135,6 +135,14 @@ namespace H3UD.Tests
             return cell;
         }
 
+        // A new object with component T at a world position.
+        protected static T At<T>(string name, Vector3 p) where T : Component
+        {
+            T c = new GameObject(name).AddComponent<T>();
+            c.transform.position = p;
+            return c;
+        }
+
         // A quickbelt slot on the body holding the object.
         protected FVRQuickBeltSlot Slot(FVRPhysicalObject obj)
         {

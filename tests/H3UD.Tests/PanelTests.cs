@@ -25,10 +25,8 @@ namespace H3UD.Tests
 
         private static T At<T>(string name, float bearing, float dist, float y) where T : Component
         {
-            T c = new GameObject(name).AddComponent<T>();
             float r = bearing * Mathf.Deg2Rad;
-            c.transform.position = new Vector3((float)System.Math.Sin(r) * dist, y, (float)System.Math.Cos(r) * dist);
-            return c;
+            return At<T>(name, new Vector3((float)System.Math.Sin(r) * dist, y, (float)System.Math.Cos(r) * dist));
         }
 
         private static TNH_Manager Run()

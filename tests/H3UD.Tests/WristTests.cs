@@ -17,19 +17,13 @@ namespace H3UD.Tests
         {
             Player();
             Rifle(12, 30, true);
-            Sosig s = Sosig(0f, 1f);
-            Load();
-            Frames(30, 0.1f);
-            s.Links[0].m_integrity = 0.5f;
-            s.Links[1].m_integrity = 0f;
-            Frames(1);
-            Assert.Equal(2, Marks().Count);
+            Sosig s = LoadWithTwoMarks();
             Click("Adjust panels");                 // switched off while adjusting
             Click("HUD");
             Assert.Equal("HUD: OFF", Button("HUD").Text);
             Assert.Equal("false", CfgValue("1 General", "Enabled"));
             Assert.False(HudRig.Instance.gameObject.activeSelf);
-            Assert.Equal(0, Marks().Count);
+            Assert.Empty(Marks());
             Assert.False(HudRig.Instance.Editing);
             Assert.Equal("Adjust panels", Button("Adjust").Text);
             Assert.Contains("HUD hidden from the wrist menu", Log);
@@ -130,21 +124,15 @@ namespace H3UD.Tests
         public void HitmarkersButtonClearsLiveMarks()
         {
             Player();
-            Sosig s = Sosig(0f, 1f);
-            Load();
-            Frames(30, 0.1f);
-            s.Links[0].m_integrity = 0.5f;
-            s.Links[1].m_integrity = 0f;
-            Frames(1);
-            Assert.Equal(2, Marks().Count);
+            Sosig s = LoadWithTwoMarks();
             Click("Hitmarkers");
-            Assert.Equal(0, Marks().Count);
+            Assert.Empty(Marks());
             Assert.Equal("Hitmarkers: OFF", Button("Hitmarkers").Text);
             Assert.Equal("false", CfgValue("12 Hitmarkers", "Show"));
             Assert.Contains("hit markers off from the wrist menu", Log);
             s.Links[0].m_integrity = 0.2f;          // a hit while off draws nothing
             Frames(3);
-            Assert.Equal(0, Marks().Count);
+            Assert.Empty(Marks());
             Click("Hitmarkers");
             Assert.Equal("Hitmarkers: ON", Button("Hitmarkers").Text);
             Assert.Equal("true", CfgValue("12 Hitmarkers", "Show"));
@@ -227,15 +215,27 @@ namespace H3UD.Tests
             return Part(id).GetComponentsInChildren<TextMesh>(true)[0].GetComponent<MeshRenderer>().enabled;
         }
 
+        // Loads the plug-in beside a sosig, then damages both its links: two marks are on show.
+        private Sosig LoadWithTwoMarks()
+        {
+            Sosig s = Sosig(0f, 1f);
+            Load();
+            Frames(30, 0.1f);
+            s.Links[0].m_integrity = 0.5f;
+            s.Links[1].m_integrity = 0f;
+            Frames(1);
+            Assert.Equal(2, Marks().Count);
+            return s;
+        }
+
         // A sosig 5 m ahead with one link at each x.
         private static Sosig Sosig(params float[] xs)
         {
             Sosig s = new GameObject("Sosig").AddComponent<Sosig>();
             foreach (float x in xs)
             {
-                SosigLink link = new GameObject("Link").AddComponent<SosigLink>();
-                link.transform.SetParent(s.transform, false);
-                link.transform.position = new Vector3(x, 1.5f, 5f);
+                SosigLink link = At<SosigLink>("Link", new Vector3(x, 1.5f, 5f));
+                link.transform.SetParent(s.transform, true);
                 s.Links.Add(link);
             }
             return s;
