@@ -98,9 +98,20 @@ namespace Dravirix.H3UD
             for (int i = 0; i < s.MarkerCount; i++)
             {
                 HudMarker m = s.Markers[i];
-                f.Text(0, 0, (m.IsHold ? "HOLD " : "SUPP ") + HudMath.FormatDistance(m.Distance)
-                    + " " + HudMath.Cardinal(m.Bearing) + HeightSuffix(m.Height),
-                    m.IsHold ? HudPalette.Amber : HudPalette.Green);
+                string word = "HOLD ";
+                Color32 col = HudPalette.Amber;
+                if (m.Kind == HudMarkerKind.Brief)
+                {
+                    word = "ENC ";
+                    col = HudPalette.Red;
+                }
+                else if (m.Kind == HudMarkerKind.Supply)
+                {
+                    word = "SUPP ";
+                    col = HudPalette.Green;
+                }
+                f.Text(0, 0, word + HudMath.FormatDistance(m.Distance)
+                    + " " + HudMath.Cardinal(m.Bearing) + HeightSuffix(m.Height), col);
             }
         }
 

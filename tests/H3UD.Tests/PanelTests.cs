@@ -94,6 +94,7 @@ namespace H3UD.Tests
             Assert.Equal("HOLD 30M E", lines[1]);
             Assert.Equal("SUPP 12M N UP", lines[2]);
             Assert.Equal("SUPP 40M SW DOWN", lines[3]);
+            Assert.Equal("ENC 8M NE", lines[4]);
         }
 
         [Fact]
