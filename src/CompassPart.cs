@@ -35,7 +35,7 @@ namespace Dravirix.H3UD
         {
             if (f.Vanilla)
             {
-                DrawVanilla(f, s, showMarkers); // fallback: plain text lines
+                DrawVanilla(f, s, showMarkers, band); // fallback: plain text lines
                 return;
             }
             int cx = f.W / 2;
@@ -84,13 +84,13 @@ namespace Dravirix.H3UD
             }
         }
 
-        private static string HeightSuffix(float height)
+        private static string HeightSuffix(float height, float band)
         {
-            int arrow = HudMath.LevelArrow(height, H3udPlugin.S.MarkerBand);
+            int arrow = HudMath.LevelArrow(height, band);
             return arrow > 0 ? " UP" : (arrow < 0 ? " DOWN" : "");
         }
 
-        private static void DrawVanilla(HudFrame f, HudSnapshot s, bool showMarkers)
+        private static void DrawVanilla(HudFrame f, HudSnapshot s, bool showMarkers, float band)
         {
             f.Text(0, 0, "HDG " + UnityEngine.Mathf.RoundToInt(s.Heading).ToString("000")
                 + " " + HudMath.Cardinal(s.Heading), HudPalette.White);
@@ -111,7 +111,7 @@ namespace Dravirix.H3UD
                     col = HudPalette.Green;
                 }
                 f.Text(0, 0, word + HudMath.FormatDistance(m.Distance)
-                    + " " + HudMath.Cardinal(m.Bearing) + HeightSuffix(m.Height), col);
+                    + " " + HudMath.Cardinal(m.Bearing) + HeightSuffix(m.Height, band), col);
             }
         }
 

@@ -545,7 +545,7 @@ namespace Dravirix.H3UD
                 if (_btnLayout != null)
                     _btnLayout.Text = (_rig != null && _rig.Editing) ? "Finish adjust" : "Adjust panels";
                 if (_btnSizeUp != null)
-                    _btnSizeUp.Text = "Size + " + Mathf.RoundToInt(_dotSize.Value * 1000f) + "mm";
+                    _btnSizeUp.Text = "Size + " + (_dotSize.Value * 1000f).ToString("0.0") + "mm";
                 if (_btnDistUp != null)
                     _btnDistUp.Text = "Dist + " + Mathf.RoundToInt(_distance.Value * 100f) + "cm";
                 if (_btnPitchUp != null)

@@ -797,7 +797,7 @@ namespace Dravirix.H3UD
                 if (_btnHorizon != null) _btnHorizon.Text = "Horizon lock: " + ((_horizonLock != null && _horizonLock.Value) ? "ON" : "OFF");
                 if (_btnHit != null) _btnHit.Text = "Hitmarkers: " + ((_hitShow != null && _hitShow.Value) ? "ON" : "OFF");
                 if (_btnLayout != null) _btnLayout.Text = (_rig != null && _rig.Editing) ? "Finish adjust" : "Adjust panels";
-                if (_btnSizeUp != null) _btnSizeUp.Text = "Size + " + Mathf.RoundToInt(_dotSize.Value * 1000f) + "mm";
+                if (_btnSizeUp != null) _btnSizeUp.Text = "Size + " + (_dotSize.Value * 1000f).ToString("0.0") + "mm";
                 if (_btnDistUp != null) _btnDistUp.Text = "Dist + " + Mathf.RoundToInt(_distance.Value * 100f) + "cm";
                 if (_btnPitchUp != null) _btnPitchUp.Text = "Pitch + " + Mathf.RoundToInt(_pitch.Value) + "d";
                 if (_btnCurveUp != null) _btnCurveUp.Text = (_curveRadius.Value <= 0.01f) ? "Curve + off" : ("Curve + " + _curveRadius.Value.ToString("0.0") + "m");

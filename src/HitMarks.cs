@@ -657,7 +657,7 @@ namespace Dravirix.H3UD
                 // A sub-target that was active and is now gone.
                 if (track.Live != null && t.SubTargs != null)
                 {
-                    int m = Mathf.Min(liveNow.Length, t.SubTargs.Count);
+                    int m = Mathf.Min(Mathf.Min(track.Live.Length, liveNow.Length), t.SubTargs.Count);
                     for (int s = 0; s < m; s++)
                     {
                         // The first sub-target that was active last tick and inactive now gives

@@ -607,7 +607,7 @@ namespace Dravirix.H3UD
         {
             var c = HudPalette.Frame;
             c.a = (byte)Mathf.RoundToInt(220 * _plateAlpha);
-            if (c.a > 0) { f.Frame(0, 0, f.W, f.H, c); }
+            if (c.a > 0) { f.Frame(0, -f.PadY, f.W, f.H, c); }
         }
 
         private void DrawEditOverlay()
@@ -710,8 +710,8 @@ namespace Dravirix.H3UD
                     HudMath.Trim(label, UnityEngine.Mathf.Max(4, mend / 6)), green);
             }
 
-            // The border itself, matching the handles.
-            c.Frame(0, 0, w, h, green);
+            // The border itself, matching the handles, or the outline's colour while one is hovered.
+            c.Frame(0, 0, w, h, (wHot | hHot | mHot) ? pink : green);
         }
     }
 }

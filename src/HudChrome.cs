@@ -108,7 +108,7 @@ namespace Dravirix.H3UD
                     HudMath.Trim(label, maxChars), hd);
             }
 
-            c.Frame(0, 0, w, h, hd);
+            c.Frame(0, 0, w, h, (wHot || hHot || mHot) ? gold : hd);
         }
     }
 }

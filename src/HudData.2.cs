@@ -596,7 +596,7 @@ namespace Dravirix.H3UD
             FVRFireArmBeltSegment seg = obj as FVRFireArmBeltSegment;
             if (seg != null)
             {
-                if (seg.RoundList == null) return;
+                if (seg.RoundList == null || seg.RoundType != roundType) return;
                 for (int i = 0; i < seg.RoundList.Count; i++)
                     if (seg.RoundList[i] != null) s.ReserveRounds += 1;
                 return;
@@ -720,7 +720,7 @@ namespace Dravirix.H3UD
                     sb.Append(' ');
                     continue;
                 }
-                if (i > 0 && char.IsUpper(c) && !char.IsUpper(s[i - 1])) sb.Append(' ');
+                if (i > 0 && char.IsUpper(c) && !char.IsUpper(s[i - 1]) && s[i - 1] != '_') sb.Append(' ');
                 sb.Append(char.ToUpperInvariant(c));
             }
             return sb.ToString();

@@ -1109,8 +1109,8 @@ namespace Dravirix.H3UD
             var seg = obj as FVRFireArmBeltSegment;
             if (seg != null)
             {
-                // One per round still on the segment.
-                if (seg.RoundList == null) return;
+                // One per round still on the segment, when it carries the gun's calibre.
+                if (seg.RoundList == null || seg.RoundType != roundType) return;
                 // Each non-null round on the segment adds one.
                 for (int i = 0; i < seg.RoundList.Count; i++)
                 {
@@ -1273,9 +1273,10 @@ namespace Dravirix.H3UD
             {
                 char c = s[i];
                 if (c == '_') { b.Append(' '); continue; }
-                // A space goes before an upper-case letter whose predecessor is not upper-case, so
-                // "MeleeWeapon" gives "MELEE WEAPON" while an all-capital run stays one word.
-                if (i > 0 && char.IsUpper(c) && !char.IsUpper(s[i - 1])) b.Append(' ');
+                // A space goes before an upper-case letter whose predecessor is neither upper-case
+                // nor an underscore, so "MeleeWeapon" and "Melee_Weapon" give "MELEE WEAPON" while
+                // an all-capital run stays one word.
+                if (i > 0 && char.IsUpper(c) && !char.IsUpper(s[i - 1]) && s[i - 1] != '_') b.Append(' ');
                 b.Append(char.ToUpperInvariant(c));
             }
             return b.ToString();

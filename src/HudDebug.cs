@@ -196,7 +196,7 @@ namespace Dravirix.H3UD
         {
             var s = SampleChamber();
             s.ChamberLive = 0;
-            s.RoundName = "7.62X39MM";
+            s.RoundName = ".357 MAGNUM SP";
             return s;
         }
 

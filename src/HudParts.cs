@@ -37,7 +37,7 @@ namespace Dravirix.H3UD
 
         public static void Draw(HudFrame f, HudSnapshot s, float fov, bool showMarkers, float band)
         {
-            if (f.Vanilla) { DrawVanilla(f, s, showMarkers); return; }
+            if (f.Vanilla) { DrawVanilla(f, s, showMarkers, band); return; }
             int w = f.W;
             int cx = w / 2;
             if (fov < 20f) fov = 20f;
@@ -67,16 +67,16 @@ namespace Dravirix.H3UD
         }
 
         /// <summary>
-        /// " UP" or " DOWN" when a marker lies above or below the configured
-        /// band, otherwise nothing.
+        /// " UP" or " DOWN" when a marker lies above or below the given band,
+        /// otherwise nothing.
         /// </summary>
-        private static string HeightSuffix(float height)
+        private static string HeightSuffix(float height, float band)
         {
-            int ah = HudMath.LevelArrow(height, H3udPlugin.S.MarkerBand);
+            int ah = HudMath.LevelArrow(height, band);
             return ah > 0 ? " UP" : (ah < 0 ? " DOWN" : "");
         }
 
-        private static void DrawVanilla(HudFrame f, HudSnapshot s, bool showMarkers)
+        private static void DrawVanilla(HudFrame f, HudSnapshot s, bool showMarkers, float band)
         {
             f.Text(0, 0, "HDG " + Mathf.RoundToInt(s.Heading).ToString("000")
                 + " " + HudMath.Cardinal(s.Heading), HudPalette.White);
@@ -87,7 +87,7 @@ namespace Dravirix.H3UD
                 var m = s.Markers[i];
                 f.Text(0, 0, (m.IsHold ? "HOLD " : "SUPP ")
                     + HudMath.FormatDistance(m.Distance) + " "
-                    + HudMath.Cardinal(m.Bearing) + HeightSuffix(m.Height),
+                    + HudMath.Cardinal(m.Bearing) + HeightSuffix(m.Height, band),
                     m.IsHold ? HudPalette.Amber : HudPalette.Green);
             }
         }

@@ -203,6 +203,7 @@ namespace FistVR
 
     public class FVRFireArmBeltSegment : FVRPhysicalObject
     {
+        public FireArmRoundType RoundType;
         public List<FVRLoadedRound> RoundList = new List<FVRLoadedRound>();
     }
 

@@ -46,6 +46,8 @@ namespace H3UD.Tests
             Aim(grab);
             Frames(1);
             Assert.True((lines[0].GetPosition(1) - HudRig.Instance.transform.TransformPoint(grab + new Vector3(0f, 0f, 0.0018f))).magnitude < 0.001f);
+            Frames(10);
+            Assert.True(Same(new Color32(255, 236, 140, 255), Dot(PartId.Ammo, 0, 0)));   // hovered: the outline turns amber
             Right.Input.TriggerPressed = true;
             Frames(1);
             Assert.Contains("dragging Ammo on position", Log);

@@ -75,6 +75,8 @@ namespace H3UD.Tests
             Frames(120);
             Assert.Empty(Marks());
 
+            node.SubTargs.Add(new GameObject("Pip"));                // a sub-target appears between ticks
+            Frames(5);
             node.m_hitsLeft = 1;
             Frames(5);
             Assert.Equal("255,255,255", Rgb(MarkAt(node.transform.position)));

@@ -168,6 +168,10 @@ namespace H3UD.Tests
             FVRFireArmMagazine other = Magazine(30, 30, null);
             other.RoundType = FireArmRoundType.a9mm;                // wrong calibre: no reserve
             Slot(other);
+            FVRFireArmBeltSegment belt = new GameObject("Belt").AddComponent<FVRFireArmBeltSegment>();
+            belt.RoundType = FireArmRoundType.a9mm;                 // a belt of the wrong calibre too
+            belt.RoundList.Add(new FVRLoadedRound());
+            Slot(belt);
             Load();
             Frames(30, 0.1f);
 

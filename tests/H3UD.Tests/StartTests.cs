@@ -46,7 +46,7 @@ namespace H3UD.Tests
             Assert.True(Shows(PartId.Ammo, "MAG 12/30 +1"));
 
             Assert.Equal(new[] { "H3UD", "H3UD Panels" }, WristMenuAPI.Sections.Select(s => s.Name));
-            Assert.Equal("HUD: ON|Horizon lock: OFF|Adjust panels|Size -|Size + 1mm|Dist -|Dist + 70cm|Pitch -|Pitch + 0d|Curve -|Curve + 0.9m|Font",
+            Assert.Equal("HUD: ON|Horizon lock: OFF|Adjust panels|Size -|Size + 1.4mm|Dist -|Dist + 70cm|Pitch -|Pitch + 0d|Curve -|Curve + 0.9m|Font",
                 string.Join("|", WristMenuAPI.Sections[0].Buttons.Select(b => b.Text)));
             Assert.Equal("Compass: ON|Status: ON|Score: ON|Ammo: ON|Health: ON|Reload: ON|Grenades: ON|Hitmarkers: ON|Reset layout",
                 string.Join("|", WristMenuAPI.Sections[1].Buttons.Select(b => b.Text)));
