@@ -6,7 +6,7 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J13: adjust panels by hand, and the 5 mm snap it rests on.
+    // Adjust panels by hand, and the 5 mm snap it rests on.
     public class AdjustTests : HudTest
     {
         private const float D = 0.0014f;        // metres per dot (DotSize)

@@ -6,14 +6,14 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J19-J23: settings the user changes by editing the config file while the game runs.
+    // Settings the user changes by editing the config file while the game runs.
     public class ConfigTests : HudTest
     {
         private static readonly Color32 Default = new Color32(255, 176, 40, 255);
 
         private int Count(string text) { return Regex.Matches(Log, Regex.Escape(text)).Count; }
 
-        // J19: an edited file is reloaded; values reach the rig, the panels and the captions.
+        // An edited file is reloaded; values reach the rig, the panels and the captions.
         [Fact]
         public void EditedFileIsReloadedClampedAndApplied()
         {
@@ -33,7 +33,7 @@ namespace H3UD.Tests
             Assert.True(Shown(PartId.Health));
         }
 
-        // J20: colours, plate, font and depth mode follow the file; a bad hex keeps the default.
+        // Colours, plate, font and depth mode follow the file; a bad hex keeps the default.
         [Fact]
         public void LookSettingsColourDotsPlateFontAndMaterial()
         {
@@ -67,7 +67,7 @@ namespace H3UD.Tests
             Assert.Equal(0.004f, text.characterSize, 5);
         }
 
-        // J21: the game's own health bar follows 13 Vanilla ShowHealthBar, once a body exists.
+        // The game's own health bar follows 13 Vanilla ShowHealthBar, once a body exists.
         [Fact]
         public void ShowHealthBarSwitchesTheBodysBar()
         {
@@ -85,7 +85,7 @@ namespace H3UD.Tests
             Assert.DoesNotContain("health bar toggle failed", Log);
         }
 
-        // J22: Diagnostics writes one "perf 5s:" line at most every 5 s.
+        // Diagnostics writes one "perf 5s:" line at most every 5 s.
         [Fact]
         public void DiagnosticsLogsOnePerfLineEveryFiveSeconds()
         {
@@ -107,7 +107,7 @@ namespace H3UD.Tests
             Assert.Matches(@"perf 5s:.* pinned-scan runs=\d+ avg=\d+\.\d\dms items=2", window);
         }
 
-        // J23: DebugHeights logs the run's heights every 30 s and the held gun's shape, next round
+        // DebugHeights logs the run's heights every 30 s and the held gun's shape, next round
         // and fuel sweep.
         [Fact]
         public void DebugHeightsLogsHeightsWeaponShapeNextRoundAndFuel()

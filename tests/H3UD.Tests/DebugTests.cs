@@ -3,7 +3,7 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J24: HudDebug draws each panel from a sample snapshot, headless, as ASCII rows or text lines.
+    // HudDebug draws each panel from a sample snapshot, headless, as ASCII rows or text lines.
     public class DebugTests
     {
         // Whether the ASCII rows hold the text, drawn bright ('#' or '+') on a dim ground.

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J2: the HUD follows the head.
+    // The HUD follows the head.
     public class FollowTests : HudTest
     {
         [Fact]

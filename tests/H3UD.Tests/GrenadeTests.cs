@@ -5,7 +5,7 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J9: a lit grenade near the head.
+    // A lit grenade near the head.
     public class GrenadeTests : HudTest
     {
         private static readonly Color32 Far = new Color32(255, 255, 255, 255);

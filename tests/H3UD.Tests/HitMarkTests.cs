@@ -7,7 +7,7 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J10: an X where a shot lands.
+    // An X where a shot lands.
     public class HitMarkTests : HudTest
     {
         private static MeshRenderer MarkAt(Vector3 p)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J3-J8: the panels, fed by the game world the player stands in.
+    // The panels, fed by the game world the player stands in.
     public class PanelTests : HudTest
     {
         private static readonly Color32 Amber = new Color32(255, 176, 40, 255);

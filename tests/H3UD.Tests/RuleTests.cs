@@ -247,7 +247,7 @@ namespace H3UD.Tests
             }
         }
 
-        // Issue 4: glyphs read back row by row; TextRight ends where Measure says; fallback.
+        // Glyphs read back row by row; TextRight ends where Measure says; fallback.
         [Fact]
         public void DotFontDrawsGlyphRowsMeasuresAndFallsBack()
         {
@@ -282,7 +282,7 @@ namespace H3UD.Tests
             Assert.Equal(50 - 2, last);                                      // the last glyph's right column
         }
 
-        // Issue 5: a field this build lacks gives the safe value, never an error.
+        // A field this build lacks gives the safe value, never an error.
         [Fact]
         public void GameCompatMissingFieldGivesSafeValue()
         {

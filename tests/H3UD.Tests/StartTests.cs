@@ -8,7 +8,7 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J1: the loader adds the plug-in.
+    // The loader adds the plug-in.
     public class StartTests : HudTest
     {
         [Fact]

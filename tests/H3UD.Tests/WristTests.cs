@@ -9,7 +9,7 @@ using Xunit;
 
 namespace H3UD.Tests
 {
-    // J11, J12, J14-J18: the wrist-menu buttons.
+    // The wrist-menu buttons.
     public class WristTests : HudTest
     {
         [Fact]
