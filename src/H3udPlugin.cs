@@ -319,8 +319,8 @@ namespace Dravirix.H3UD
             _partX[i] = Config.Bind(section, "OffsetX", x, new ConfigDescription("Panel offset to the right of the HUD centre, in metres.", new AcceptableValueRange<float>(-2f, 2f)));
             _partY[i] = Config.Bind(section, "OffsetY", y, new ConfigDescription("Panel offset above the HUD centre, in metres.", new AcceptableValueRange<float>(-1.5f, 1.5f)));
             _partZ[i] = Config.Bind(section, "OffsetZ", z, new ConfigDescription("Panel offset away from the player, in metres.", new AcceptableValueRange<float>(-1f, 1f)));
-            _partW[i] = Config.Bind(section, "WidthDots", w, new ConfigDescription("Panel width in dots (bigger = more room, not stretched letters).", new AcceptableValueRange<int>(24, 480)));
-            _partH[i] = Config.Bind(section, "HeightDots", h, new ConfigDescription("Panel height in dots.", new AcceptableValueRange<int>(8, 160)));
+            _partW[i] = Config.Bind(section, "WidthDots", w, new ConfigDescription("Panel width in dots (bigger = more room, not stretched letters).", new AcceptableValueRange<int>(HudPart.MinW, HudPart.MaxW)));
+            _partH[i] = Config.Bind(section, "HeightDots", h, new ConfigDescription("Panel height in dots.", new AcceptableValueRange<int>(HudPart.MinH, HudPart.MaxH)));
         }
 
         // ---------------- main loop ----------------

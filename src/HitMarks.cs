@@ -396,21 +396,21 @@ namespace Dravirix.H3UD
                     SosigLink link = s.Links[l];
                     if (link == null) continue;
 
-                    float now_ = link.m_integrity;
+                    float integrity = link.m_integrity;
                     // A drop of more than 0.01 counts as a hit. For example, 1.0 falling to 0.6
                     // makes a white mark, and falling to 0.0 makes a red one.
-                    if (now_ < prior[l] - 0.01f)
+                    if (integrity < prior[l] - 0.01f)
                     {
                         // A hit is a kill if the whole body is dead, the link is left at or below
                         // 0.01 integrity, or the link exploded.
-                        bool kill = deadBody || now_ <= 0.01f || link.m_isExploded;
+                        bool kill = deadBody || integrity <= 0.01f || link.m_isExploded;
                         _spawnSource = "sosig";
                         Spawn(link.transform.position, kill, now);
                     }
 
                     // The baseline is updated every tick, so each drop fires once; a shotgun's
                     // several links firing together are merged by Spawn.
-                    prior[l] = now_;
+                    prior[l] = integrity;
                 }
             }
         }

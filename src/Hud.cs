@@ -655,8 +655,8 @@ namespace Dravirix.H3UD
         {
             if (px < -6 || py < -6 || px >= w + 6 || py >= h + 6) return AxisNone;
             // W wins in the shared corner, then H, then MOVE.
-            if (px >= w - 12 && py >= h / 6 && py <= h * 5 / 6) return AxisW;
-            if (py < 12 && px >= w / 6 && px <= w * 5 / 6) return AxisH;
+            if (px >= w - HudPart.BandPx && py >= h / 6 && py <= h * 5 / 6) return AxisW;
+            if (py < HudPart.BandPx && px >= w / 6 && px <= w * 5 / 6) return AxisH;
             // MOVE fills its corner so the whole corner is the grab.
             if (px <= w / 3 && py >= h * 2 / 3) return AxisMove;
             return AxisNone;
@@ -675,11 +675,11 @@ namespace Dravirix.H3UD
             if (c == null || w <= 0 || h <= 0) return;
             // Green for idle handles, light amber while hovered.
             var green = HandleColor;
-            var pink = new Color32(255, 236, 140, 255);     // light amber while hovered
+            var gold = new Color32(255, 236, 140, 255);     // light amber while hovered
             var base_ = new Color32(0, 0, 0, 255);
 
             // Width tab, right edge, vertically centred.
-            int t = 12;
+            int t = HudPart.BandPx;
             int rx = w - t;
             bool wHot = hoverAxis == AxisW, hHot = hoverAxis == AxisH, mHot = hoverAxis == AxisMove;
             c.Fill(rx, h / 6, t, h * 2 / 3, wHot ? green : base_);
@@ -688,30 +688,30 @@ namespace Dravirix.H3UD
 
             // Height tab along the top edge, over the middle two thirds of
             // the width.
-            c.Fill(w / 6, 0, w * 2 / 3, 12, hHot ? green : base_);
+            c.Fill(w / 6, 0, w * 2 / 3, t, hHot ? green : base_);
             c.HLine(w / 6 + 3, 10, w * 2 / 3 - 6, hHot ? base_ : green);
             c.Text(w / 6 + 3, 2, "H", hHot ? base_ : green);
 
             // MOVE: a double-framed box over the bottom-left third, labelled
             // when there is room.
             int mx = 0, my = h * 2 / 3, mw = w / 3, mh = h - h * 2 / 3;
-            c.Frame(mx, my, mw, mh, mHot ? pink : green);
-            c.Frame(mx + 1, my + 1, mw - 2, mh - 2, mHot ? pink : green);
-            if (mw >= 28 && mh >= 9) c.TextCenter(mx + mw / 2, my + mh / 2 - 3, "MOVE", mHot ? pink : green);
+            c.Frame(mx, my, mw, mh, mHot ? gold : green);
+            c.Frame(mx + 1, my + 1, mw - 2, mh - 2, mHot ? gold : green);
+            if (mw >= 28 && mh >= 9) c.TextCenter(mx + mw / 2, my + mh / 2 - 3, "MOVE", mHot ? gold : green);
 
             // An outline while a handle is hovered.
-            if ((wHot | hHot | mHot)) c.Frame(0, 0, w, h, pink);
+            if (wHot | hHot | mHot) c.Frame(0, 0, w, h, gold);
 
             // The part's short name, bottom right, when the panel is tall enough.
             if (!string.IsNullOrEmpty(label) && h >= 24)
             {
                 int mend = w - w / 3 - 22;
                 c.TextRight(w - 14, h - 9,
-                    HudMath.Trim(label, UnityEngine.Mathf.Max(4, mend / 6)), green);
+                    HudMath.Trim(label, UnityEngine.Mathf.Max(4, mend / DotFont.Advance)), green);
             }
 
             // The border itself, matching the handles, or the outline's colour while one is hovered.
-            c.Frame(0, 0, w, h, (wHot | hHot | mHot) ? pink : green);
+            c.Frame(0, 0, w, h, (wHot | hHot | mHot) ? gold : green);
         }
     }
 }

@@ -1615,7 +1615,7 @@ namespace Dravirix.H3UD
 
                 // Example: hold floor at 12.0, floor under the feet at 10.5 and offset 0.2 give a
                 // hold marker height of 1.7. Kind 0 marks a hold.
-                AddMarker(ref s, s.HoldBearing, s.HoldDistance, 0, curHoldFloor - feetY + markerOffset);
+                AddMarker(ref s, s.HoldBearing, s.HoldDistance, HudMarkerKind.Hold, curHoldFloor - feetY + markerOffset);
             }
 
             // supply points { m_activeSupplyPointIndicies, SupplyPoints }
@@ -1640,7 +1640,7 @@ namespace Dravirix.H3UD
                     if (float.IsNaN(hintRef)) hintRef = suppFloor;
                     // Supply markers take kind 1, with height measured from the floor under the
                     // feet like the hold.
-                    AddMarker(ref s, HudMath.Bearing(head, sp3), sd, 1, suppFloor - feetY + markerOffset);
+                    AddMarker(ref s, HudMath.Bearing(head, sp3), sd, HudMarkerKind.Supply, suppFloor - feetY + markerOffset);
                 }
             }
 
@@ -1667,7 +1667,7 @@ namespace Dravirix.H3UD
                         float td = Vector3.Distance(
                             new Vector3(t3.x, 0f, t3.z), new Vector3(head.x, 0f, head.z));
                         // Target heights are measured from the eye.
-                        AddMarker(ref s, HudMath.Bearing(head, t3), td, 2, t3.y - head.y + markerOffset);
+                        AddMarker(ref s, HudMath.Bearing(head, t3), td, HudMarkerKind.Brief, t3.y - head.y + markerOffset);
                     }
                 }
                 // EncLeft counts live targets, while EncTotal from EncryptionTotal keeps the most
@@ -1922,8 +1922,8 @@ namespace Dravirix.H3UD
             mk.Bearing = bearing;
             mk.Distance = distance;
             mk.Kind = kind;
-            // IsHold is set only for kind 0, mirroring the hold marker kind.
-            mk.IsHold = kind == 0;
+            // IsHold is set only for the hold marker kind.
+            mk.IsHold = kind == HudMarkerKind.Hold;
             mk.Height = height;
             s.Markers[s.MarkerCount++] = mk;
         }

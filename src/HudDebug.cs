@@ -89,7 +89,7 @@ namespace Dravirix.H3UD
         /// </summary>
         public static string RenderMarkerBand(float heightMetres)
         {
-            const int w = 240, h = 40;
+            const int w = CompassPart.CanvasW, h = CompassPart.CanvasH;
             var surf = new DotSurface(w, h);
             surf.Clear(new Color32(0, 0, 0, 0));
             var s = Sample();
@@ -635,12 +635,12 @@ namespace Dravirix.H3UD
             w = 0; h = 0;
             switch (part)
             {
-                case "Compass": w = 240; h = 40; return true;
-                case "Status":  w = 210; h = 28; return true;
-                case "Score":   w = 132; h = 24; return true;
-                case "Ammo":    w = 172; h = 46; return true;
-                case "Health":  w = 112; h = 26; return true;
-                case "Reload":  w = 138; h = 16; return true;
+                case "Compass": w = CompassPart.CanvasW; h = CompassPart.CanvasH; return true;
+                case "Status":  w = StatusPart.CanvasW; h = StatusPart.CanvasH; return true;
+                case "Score":   w = ScorePart.CanvasW; h = ScorePart.CanvasH; return true;
+                case "Ammo":    w = AmmoPart.CanvasW; h = AmmoPart.CanvasH; return true;
+                case "Health":  w = HealthPart.CanvasW; h = HealthPart.CanvasH; return true;
+                case "Reload":  w = ReloadPart.CanvasW; h = ReloadPart.CanvasH; return true;
             }
             return false;
         }

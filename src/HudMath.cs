@@ -123,7 +123,7 @@ namespace Dravirix.H3UD {
         /// </summary>
         public static int FitChars(int widthDots, int reservedDots) {
             int room = widthDots - 8 - reservedDots;
-            return room > 0 ? room / 6 : 0;
+            return room > 0 ? room / DotFont.Advance : 0;
         }
 
         /// <summary>
